@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace NetworkingLibrary
+{
+    /// <summary>
+    /// Sends and receives raw Packet bytes; TCP framing comes from the length prefix Packet adds.
+    /// </summary>
+    public static class Transfer
+    {
+        /// <summary>
+        /// Sends a Packet's bytes to a Socket, retrying up to tries times while the Socket is busy
+        /// </summary>
+        public static void SendTCP(Packet packet, Socket sendTo, int tries)
+        {
+            byte[] bytes = packet.Bytes;
+            SendTCP(bytes, sendTo, tries, bytes.Length);
+        }
+
+
+        /// <summary>
+        /// Sends size bytes to a Socket, retrying up to tries times while the Socket is busy
+        /// </summary>
+        public static void SendTCP(byte[] bytes, Socket sendTo, int tries, int size)
+        {
+            // Only the busy socket errors use up a try. If every try fails, the method returns
+            // without sending anything and without raising an error.
+            int tryIndex = 0;
+            while (tryIndex < tries)
+            {
+                try
+                {
+                    // Send on a blocking socket normally sends everything; its byte count is not
+                    // checked here.
+                    sendTo.Send(bytes, size, SocketFlags.None);
+                }
+                catch (SocketException e)
+                {
+                    if (e.SocketErrorCode == SocketError.WouldBlock || e.SocketErrorCode == SocketError.IOPending ||
+                        e.SocketErrorCode == SocketError.NoBufferSpaceAvailable)
+                    {
+                        //Need to wait for the tcp to be ready
+                        Thread.Sleep(30);
+                    }
+                    else
+                    {
+                        throw e;
+                    }
+
+                    tryIndex++;
+                    continue;
+                }
+
+                return;
+            }
+        }
+
+
+        /// <summary>
+        /// Sends a Udp packet
+        /// </summary>
+        public static void SendUDP(Packet packet, UdpClient sendWith, IPEndPoint sendTo)
+        {
+            byte[] bytes = packet.Bytes;
+            // A UDP datagram carries the length prefix too, so GetPackets can parse it the same
+            // way.
+            int sentBytes = sendWith.Send(bytes, bytes.Length, sendTo);
+
+            if (sentBytes != bytes.Length)
+                throw new Exception("Udp send error");
+        }
+
+        /// <summary>
+        /// Sends a Udp packet of length bytes
+        /// </summary>
+        public static void SendUDP(byte[] bytes, int length, UdpClient sendWith, IPEndPoint sendTo)
+        {
+            int sentBytes = sendWith.Send(bytes, length, sendTo);
+
+            if (sentBytes != length)
+                throw new Exception("Udp send error");
+        }
+
+
+        /// <summary>
+        /// Blocking
+        /// <para>Returns the complete Packets received on a Socket, or null if the Socket was busy</para>
+        /// </summary>
+        public static List<Packet> Receive(Socket receiveFrom, ref byte[] buffered)
+        {
+            try
+            {
+                // Allocates a new buffer sized to the socket's receive buffer on every call.
+                byte[] buffer = new byte[receiveFrom.ReceiveBufferSize];
+                int received = receiveFrom.Receive(buffer);
+                byte[] receivedMessage = new byte[received];
+                Array.Copy(buffer, 0, receivedMessage, 0, received);
+
+                return Packet.GetPackets(receivedMessage, ref buffered);
+            }
+            catch (SocketException e)
+            {
+                if (e.SocketErrorCode == SocketError.WouldBlock || e.SocketErrorCode == SocketError.IOPending ||
+                    e.SocketErrorCode == SocketError.NoBufferSpaceAvailable)
+                {
+                    Thread.Sleep(30);
+                    return null;
+                }
+
+                throw e;
+            }
+        }
+    }
+}
