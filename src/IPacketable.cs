@@ -1,7 +1,8 @@
 namespace NetworkingLibrary
 {
     /// <summary>
-    /// Types that can turn themselves into bytes. Packet does not accept such objects.
+    /// Types that can turn themselves into bytes. Packet takes such objects as the bytes their
+    /// GetBytes returns.
     /// </summary>
     public interface IPacketable
     {

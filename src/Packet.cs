@@ -59,7 +59,8 @@ namespace NetworkingLibrary
 
 
         /// <summary>
-        /// Only the listed primitive types are accepted; anything else, including null, throws.
+        /// Only the listed primitive types and IPacketable objects are accepted; anything else,
+        /// including null, throws.
         /// Values use the machine's byte order through BitConverter.
         /// </summary>
         private static List<byte> GetBytes(object[] variables)
@@ -98,6 +99,9 @@ namespace NetworkingLibrary
                         break;
                     case double v:
                         bytes.AddRange(BitConverter.GetBytes(v));
+                        break;
+                    case IPacketable v:
+                        bytes.AddRange(v.GetBytes());
                         break;
                     default:
                         throw new ArgumentException("Invalid Variable Type.");
