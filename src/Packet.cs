@@ -108,11 +108,9 @@ namespace NetworkingLibrary
                 }
             }
 
-            // This rejects any single batch of variables whose encoding is longer than 256 bytes,
-            // even though the total limit checked in SetPacketLength is far higher.
-            if (bytes.Count - 1 > byte.MaxValue)
+            if (bytes.Count > ushort.MaxValue)
                 throw new ArgumentOutOfRangeException(nameof(variables),
-                    "Converted message length was greater than byte.MaxValue.");
+                    "Converted message length was greater than ushort.MaxValue.");
 
             return bytes;
         }
