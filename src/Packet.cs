@@ -23,6 +23,12 @@ namespace NetworkingLibrary
         private int _bytesOffset;
 
         /// <summary>
+        /// Where the first value starts: after the length prefix on a built Packet, 0 on one made
+        /// from received bytes
+        /// </summary>
+        private readonly int _valuesStart;
+
+        /// <summary>
         /// Gets or sets the bytes of the Packet
         /// </summary>
         public byte[] Bytes { get; private set; }
@@ -52,8 +58,9 @@ namespace NetworkingLibrary
 
             Bytes = bytes.ToArray();
 
-            // Skips the length prefix so a freshly built Packet can be read straight away. Reset
-            // instead goes to 0, which would read the prefix on a packet built this way.
+            // Skips the length prefix so a freshly built Packet can be read straight away, and
+            // again after Reset.
+            _valuesStart = 2;
             _bytesOffset = 2;
         }
 
@@ -159,7 +166,7 @@ namespace NetworkingLibrary
         /// </summary>
         public void Reset()
         {
-            _bytesOffset = 0;
+            _bytesOffset = _valuesStart;
         }
 
 
