@@ -61,11 +61,12 @@ namespace NetworkingLibrary
 
         private static FileStream CreateLogFile()
         {
-            if (!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\NetLogs"))
-                Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "\\NetLogs");
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NetLogs");
+            if (!Directory.Exists(folder))
+                Directory.CreateDirectory(folder);
             // ToFileTime in the name gives each run its own file.
-            return File.Open(AppDomain.CurrentDomain.BaseDirectory + "\\NetLogs\\NetEventLog " +
-                             DateTime.Now.ToFileTime() + ".txt", FileMode.OpenOrCreate);
+            return File.Open(Path.Combine(folder, "NetEventLog " + DateTime.Now.ToFileTime() + ".txt"),
+                             FileMode.OpenOrCreate);
         }
 
         /// <summary>
