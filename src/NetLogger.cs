@@ -30,8 +30,7 @@ namespace NetworkingLibrary
         }
 
         /// <summary>
-        /// Always the list not receiving new events; only the background thread reads or clears it,
-        /// under _listLock.
+        /// Always the list not receiving new events; only the background thread reads or clears it.
         /// </summary>
         private static List<NetEvent> InactiveEvents
         {
@@ -98,12 +97,12 @@ namespace NetworkingLibrary
                 {
                     lock (_listLock)
                     {
-                        // The swap and the save both happen under the lock, so Log cannot add to
-                        // the list being written and cleared.
+                        // Only the swap needs the lock: after it, Log adds to the other list and
+                        // never touches the one being written and cleared.
                         _primaryListActive = !_primaryListActive;
-                        SaveEvents(InactiveEvents);
-                        InactiveEvents.Clear();
                     }
+                    SaveEvents(InactiveEvents);
+                    InactiveEvents.Clear();
                 }
                 System.Threading.Thread.Sleep(10);
             }
