@@ -107,8 +107,12 @@ namespace NetworkingLibrary
                 System.Threading.Thread.Sleep(10);
             }
 
-            // Flushes whatever was logged after the last swap before the writer is closed.
-            SaveEvents(CurrentEvents);
+            // Flushes whatever was logged after the last swap before the writer is closed, under
+            // the lock, since Log may still be adding to this list.
+            lock (_listLock)
+            {
+                SaveEvents(CurrentEvents);
+            }
             _logFileWriter.Close();
         }
 

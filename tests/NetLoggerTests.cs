@@ -45,5 +45,34 @@ namespace NetworkingLibrary.Tests
             });
             Assert.Equal(1200, events.Distinct().Count());
         }
+
+        [Fact]
+        public void ExitClosesTheFileWhileAnotherThreadStillLogs()
+        {
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NetLogs");
+            string[] before = Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+
+            NetLogger.Init(NetSide.Server);
+            bool stop = false, closed = false;
+            Thread logging = new Thread(() =>
+            {
+                while (!Volatile.Read(ref stop))
+                    NetLogger.Log("Late");
+            });
+            logging.Start();
+            Thread.Sleep(20);
+            NetLogger.Exit();
+
+            string file = Assert.Single(Directory.GetFiles(folder).Except(before));
+            for (int wait = 0; wait < 100 && !closed; wait++)
+            {
+                Thread.Sleep(50);
+                try { using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) closed = true; }
+                catch (IOException) { }
+            }
+            Volatile.Write(ref stop, true);
+            logging.Join();
+            Assert.True(closed);
+        }
     }
 }
