@@ -29,13 +29,15 @@ namespace NetworkingLibrary
             // Only the busy socket errors use up a try. If every try fails, the method returns
             // without sending anything and without raising an error.
             int tryIndex = 0;
+            int sent = 0;
             while (tryIndex < tries)
             {
                 try
                 {
-                    // Send on a blocking socket normally sends everything; its byte count is not
-                    // checked here.
-                    sendTo.Send(bytes, size, SocketFlags.None);
+                    // A non-blocking socket may take only part of the bytes, so the rest goes from
+                    // where it stopped, on this try or the next.
+                    while (sent < size)
+                        sent += sendTo.Send(bytes, sent, size - sent, SocketFlags.None);
                 }
                 catch (SocketException e)
                 {

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace NetworkingLibrary.Tests
@@ -14,6 +16,7 @@ namespace NetworkingLibrary.Tests
             listener.Start();
             using (TcpClient client = new TcpClient())
             {
+                client.Client.SendBufferSize = 4096;
                 client.Connect(IPAddress.Loopback, ((IPEndPoint) listener.LocalEndpoint).Port);
                 using (Socket accepted = listener.AcceptSocket())
                 {
@@ -30,6 +33,24 @@ namespace NetworkingLibrary.Tests
                     Assert.True(packets[0].GetBool());
                     Assert.Equal(2.5, packets[1].GetDouble());
                     Assert.Equal(12, packets[1].GetUShort());
+
+                    // A non-blocking socket with a small, filling buffer takes big packets in parts.
+                    client.Client.Blocking = false;
+                    accepted.ReceiveBufferSize = 4096;
+                    accepted.ReceiveTimeout = 5000;
+                    Packet big = new Packet(Enumerable.Repeat((object) 7L, 8000).ToArray());
+                    Thread sending = new Thread(() =>
+                    {
+                        Transfer.SendTCP(big, client.Client, 1000);
+                        Transfer.SendTCP(big, client.Client, 1000);
+                    });
+                    sending.Start();
+                    Thread.Sleep(100);
+                    packets.Clear();
+                    while (packets.Count < 2)
+                        packets.AddRange(Transfer.Receive(accepted, ref buffered));
+                    sending.Join();
+                    Assert.All(packets, packet => Assert.Equal(big.Bytes.Skip(2), packet.Bytes));
 
                     accepted.Blocking = false;
                     Assert.Null(Transfer.Receive(accepted, ref buffered));
