@@ -26,8 +26,8 @@ namespace NetworkingLibrary
         /// </summary>
         public static void SendTCP(byte[] bytes, Socket sendTo, int tries, int size)
         {
-            // Only the busy socket errors use up a try. If every try fails, the method returns
-            // without sending anything and without raising an error.
+            // Only the busy socket errors use up a try. If every try fails, it throws, since the
+            // bytes were not all sent.
             int tryIndex = 0;
             int sent = 0;
             while (tryIndex < tries)
@@ -58,6 +58,8 @@ namespace NetworkingLibrary
 
                 return;
             }
+
+            throw new Exception("Tcp send error");
         }
 
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -54,6 +55,13 @@ namespace NetworkingLibrary.Tests
 
                     accepted.Blocking = false;
                     Assert.Null(Transfer.Receive(accepted, ref buffered));
+
+                    // Nothing reads now, so the buffer fills and every try finds the socket busy.
+                    Assert.Throws<Exception>(() =>
+                    {
+                        for (int i = 0; i < 100; i++)
+                            Transfer.SendTCP(big, client.Client, 2);
+                    });
                 }
             }
             listener.Stop();
