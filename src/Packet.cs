@@ -142,7 +142,9 @@ namespace NetworkingLibrary
         {
             List<byte> bytes = Bytes.ToList();
             bytes.AddRange(GetBytes(variables));
-            SetPacketLength(bytes);
+            // A received Packet has no length prefix to update.
+            if (_valuesStart > 0)
+                SetPacketLength(bytes);
 
             Bytes = bytes.ToArray();
         }
@@ -154,9 +156,10 @@ namespace NetworkingLibrary
         public void AddFirst(params object[] variables)
         {
             List<byte> bytes = Bytes.ToList();
-            // Index 2 puts the new values after the length prefix and before the existing payload.
-            bytes.InsertRange(2, GetBytes(variables));
-            SetPacketLength(bytes);
+            // The new values go after the length prefix, if any, and before the existing payload.
+            bytes.InsertRange(_valuesStart, GetBytes(variables));
+            if (_valuesStart > 0)
+                SetPacketLength(bytes);
 
             Bytes = bytes.ToArray();
         }

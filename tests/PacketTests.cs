@@ -50,7 +50,7 @@ namespace NetworkingLibrary.Tests
         }
 
         [Fact]
-        public void ResetReadsBuiltAndReceivedPacketsFromTheFirstValue()
+        public void BuiltAndReceivedPacketsGrowAndResetToTheFirstValue()
         {
             Packet built = new Packet(7, 2.5);
             byte[] buffered = new byte[0];
@@ -62,6 +62,14 @@ namespace NetworkingLibrary.Tests
                 packet.Reset();
                 Assert.Equal(7, packet.GetInt());
                 Assert.Equal(2.5, packet.GetDouble());
+
+                packet.AddFirst((byte) 9);
+                packet.Add((short) 5);
+                packet.Reset();
+                Assert.Equal(9, packet.GetByte());
+                Assert.Equal(7, packet.GetInt());
+                Assert.Equal(2.5, packet.GetDouble());
+                Assert.Equal(5, packet.GetShort());
             }
         }
 
