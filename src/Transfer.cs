@@ -91,7 +91,8 @@ namespace NetworkingLibrary
 
         /// <summary>
         /// Blocking
-        /// <para>Returns the complete Packets received on a Socket, or null if the Socket was busy</para>
+        /// <para>Returns the complete Packets received on a Socket, or null if the Socket was busy;
+        /// throws a SocketException once the other side has closed the connection</para>
         /// </summary>
         public static List<Packet> Receive(Socket receiveFrom, ref byte[] buffered)
         {
@@ -100,6 +101,8 @@ namespace NetworkingLibrary
                 // Allocates a new buffer sized to the socket's receive buffer on every call.
                 byte[] buffer = new byte[receiveFrom.ReceiveBufferSize];
                 int received = receiveFrom.Receive(buffer);
+                if (received == 0)
+                    throw new SocketException((int) SocketError.ConnectionReset);
                 byte[] receivedMessage = new byte[received];
                 Array.Copy(buffer, 0, receivedMessage, 0, received);
 

@@ -62,6 +62,14 @@ namespace NetworkingLibrary.Tests
                         for (int i = 0; i < 100; i++)
                             Transfer.SendTCP(big, client.Client, 2);
                     });
+
+                    // Once the rest has been read, the closed connection is reported.
+                    client.Close();
+                    Assert.Throws<SocketException>(() =>
+                    {
+                        for (int i = 0; i < 1000; i++)
+                            Transfer.Receive(accepted, ref buffered);
+                    });
                 }
             }
             listener.Stop();
