@@ -255,24 +255,24 @@ namespace NetworkingLibrary
             List<Packet> packets = new List<Packet>();
 
             int pos = 0;
-            byte[] ByteArray = new byte[bytes.Length + buffered.Length];
-            Array.Copy(buffered, 0, ByteArray, 0, buffered.Length);
-            Array.Copy(bytes, 0, ByteArray, buffered.Length, bytes.Length);
+            byte[] allBytes = new byte[bytes.Length + buffered.Length];
+            Array.Copy(buffered, 0, allBytes, 0, buffered.Length);
+            Array.Copy(bytes, 0, allBytes, buffered.Length, bytes.Length);
             // Both checks are needed: the first makes sure a length prefix can be read, and the
             // second makes sure the whole payload has arrived.
-            while (pos + 2 <= ByteArray.Length && pos + 2 + BitConverter.ToUInt16(ByteArray, pos) <= ByteArray.Length)
+            while (pos + 2 <= allBytes.Length && pos + 2 + BitConverter.ToUInt16(allBytes, pos) <= allBytes.Length)
             {
-                byte[] packetBytes = new byte[BitConverter.ToUInt16(ByteArray, pos)];
-                Array.Copy(ByteArray, pos + 2, packetBytes, 0, packetBytes.Length);
+                byte[] packetBytes = new byte[BitConverter.ToUInt16(allBytes, pos)];
+                Array.Copy(allBytes, pos + 2, packetBytes, 0, packetBytes.Length);
                 pos += packetBytes.Length + 2;
 
                 packets.Add(new Packet(packetBytes));
             }
 
-            if (pos < ByteArray.Length)
+            if (pos < allBytes.Length)
             {
-                buffered = new byte[ByteArray.Length - pos];
-                Array.Copy(ByteArray, pos, buffered, 0, buffered.Length);
+                buffered = new byte[allBytes.Length - pos];
+                Array.Copy(allBytes, pos, buffered, 0, buffered.Length);
             }
             else
             {
